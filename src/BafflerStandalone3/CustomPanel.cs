@@ -1,0 +1,37 @@
+using System.Windows.Forms;
+using System.Drawing;
+
+namespace BafflerStandalone3
+{
+    class CustomPanel:Panel
+    {
+        private Color colorBorder = Color.White;
+        public CustomPanel():base()
+        {
+            // UserPaint makes the control paint itself, so OnPaint is called and the border is
+            // drawn.
+            SetStyle(ControlStyles.UserPaint, true);
+        }
+        /// <summary>
+        /// The border follows the clip rectangle, so a partial repaint draws a rectangle around
+        /// only the invalidated area instead of the panel's full edge.
+        /// </summary>
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            e.Graphics.DrawRectangle(new Pen(new SolidBrush(colorBorder), 2f),
+                e.ClipRectangle);
+        }
+        public Color BorderColor
+        {
+            get
+            {
+                return colorBorder;
+            }
+            set
+            {
+                colorBorder = value;
+            }
+        }
+    }
+}
