@@ -558,7 +558,9 @@ namespace BafflerStandalone3
         private void DrawMenuTab(Graphics g)
         {
             GraphicsPath path = new GraphicsPath();
-            Rectangle bounds = new Rectangle(0, 0, _menuTabWidth, _tabHeight - 2);
+            Rectangle bounds = new Rectangle(0,
+                (int)_orientation == (int)SharpTabOrientation.Top ? 0 : Height - _tabHeight + 1,
+                _menuTabWidth, _tabHeight - 2);
             AddTabPath(path, bounds);
             using (SolidBrush b = new SolidBrush(_menuTabColor))
             {

@@ -150,6 +150,20 @@ namespace BafflerStandalone3
         #endregion
     }
 
+    [Flags]
+    public enum SharpTabState
+    {
+        None = 0,
+        Active = 1,
+        Hovered = 2
+    }
+
+    public enum SharpTabOrientation
+    {
+        Top,
+        Bottom
+    }
+
     public class SharpTabEmptyChangeArgs : EventArgs
     {
         private bool _isEmpty;
@@ -411,7 +425,7 @@ namespace BafflerStandalone3
                 int height = _control._tabHeight;
                 Rectangle rectGlyph;
 
-                if (_control.TabOrientation == TabOrientation.Top)
+                if (_control.TabOrientation == SharpTabOrientation.Top)
                     rectGlyph = new Rectangle(start.X, start.Y, size.Width, height);
                 else
                     rectGlyph = new Rectangle(start.X, start.Y + size.Height - height, size.Width, height);
