@@ -92,7 +92,7 @@ namespace BafflerStandalone3
 
             /// <summary>
             /// Removes from the front one at a time so each OnRemove sees index 0 and adjusts the
-            /// selection. Unlike Remove, the pages are not disposed.
+            /// selection. The pages are not disposed.
             /// </summary>
             public void Clear()
             {
@@ -115,7 +115,8 @@ namespace BafflerStandalone3
 
             /// <summary>
             /// Index is read before the page leaves the list, because OnRemove needs its old
-            /// position. The page is disposed afterwards.
+            /// position. The page is not disposed, so a dragged page can be inserted elsewhere;
+            /// SharpTabPage.Close disposes it.
             /// </summary>
             public void Remove(SharpTabPage item)
             {
@@ -123,7 +124,6 @@ namespace BafflerStandalone3
                 _items.Remove(item);
                 item.SetOwner(null);
                 _owner.OnRemove(index, item);
-                item.Dispose();
                 Invalidate();
             }
 
@@ -474,6 +474,13 @@ namespace BafflerStandalone3
         /// </summary>
         private void OnRemove(int index, SharpTabPage page)
         {
+            // The index is fixed before the page is hidden, because hiding it can paint the
+            // control at once.
+            if (index < _selectedIndex)
+                _selectedIndex--;
+            if (_selectedIndex >= _tabs.Count)
+                _selectedIndex = _tabs.Count - 1;
+
             page.State = SharpTabState.None;
 
             // A grab on the removed page is dropped so a later mouse move does not swap a stale
@@ -483,10 +490,6 @@ namespace BafflerStandalone3
 
             Controls.Remove(page);
 
-            if (index < _selectedIndex)
-                _selectedIndex--;
-            if (_selectedIndex >= _tabs.Count)
-                _selectedIndex = _tabs.Count - 1;
             if (_selectedIndex != -1)
                 _tabs[_selectedIndex].State |= SharpTabState.Active;
 
@@ -731,6 +734,12 @@ namespace BafflerStandalone3
         {
             if (_draggingNow)
                 DragTab(e);
+            else if (_grabIndex != -1 && (GetDistanceFromBar(e.X, e.Y).Width >= 1 || GetDistanceFromBar(e.X, e.Y).Height >= 30))
+            {
+                // The grabbed tab has left the zone in which DragTab would snap it back: tear it off.
+                if (OnPreTabPageDragged(_tabs[_grabIndex]))
+                    BeginDragging(e);
+            }
             else
             {
                 SharpTabPage currentHover = GetTabAtPoint(e.X, e.Y);
@@ -1088,7 +1097,7 @@ namespace BafflerStandalone3
             // Create a new form now.
             Form dragForm = new Form();
             dragForm.StartPosition = FormStartPosition.Manual;
-            dragForm.Location = this.PointToScreen(e.Location);
+            dragForm.Location = Cursor.Position;
 
 
             // The form size is its non-client border plus the page size plus the tab bar height,
@@ -1146,6 +1155,11 @@ namespace BafflerStandalone3
             // You can't drag what you don't have silly! :)
             if (!_dragGrpControl)
                 return;
+
+            // A torn-off window that hid when its last tab left has lost the pointer grab, and
+            // Mono then reports moves over other windows in their coordinates: read the cursor.
+            Point cursor = PointToClient(Cursor.Position);
+            e = new MouseEventArgs(e.Button, e.Clicks, cursor.X, cursor.Y, e.Delta);
 
             // The button may have been released outside any control that receives the mouse up.
             // Polling the live button state here ends the drag on the next move instead of leaving

@@ -109,9 +109,10 @@ namespace BafflerStandalone3
         {
             if (Closeable)
             {
-                // The page is removed from its owner first, so handlers of TabClosed see a page
-                // whose Index is already -1.
+                // The page is removed from its owner and disposed first, so handlers of TabClosed
+                // see a page whose Index is already -1.
                 Remove();
+                Dispose();
                 if (TabClosed!=null) TabClosed(this,new EventArgs());
             }
         }
