@@ -16,9 +16,7 @@ namespace BafflerStandalone3.Tests
         [DllImport("user32.dll")]
         private static extern void mouse_event(int dwFlags, int dx, int dy, int dwData, int dwExtraInfo);
 
-        private readonly List<Form> _forms = new List<Form>();
-
-        private SharpTabControl Host(int pages, int top)
+        private static SharpTabControl Host(int pages, int top)
         {
             Form form = new Form();
             form.StartPosition = FormStartPosition.Manual;
@@ -28,7 +26,6 @@ namespace BafflerStandalone3.Tests
             control.Dock = DockStyle.Fill;
             form.Controls.Add(control);
             form.Show();
-            _forms.Add(form);
             Pump(10);
             return control;
         }
@@ -207,7 +204,6 @@ namespace BafflerStandalone3.Tests
             SharpTabControl control = Host(2, 0);
             SharpTabPage page = control.TabPages[1];
             Form own = new Form();
-            _forms.Add(own);
             SharpTabFormArgs created = null;
             control.NewTabFormCreated += (s, e) =>
             {
@@ -224,6 +220,7 @@ namespace BafflerStandalone3.Tests
             Assert.Same(own, created.TabControl.Parent);
             Assert.Same(page, Assert.Single(created.TabControl.TabPages));
             Assert.Equal(new[] { control.FindForm() }, Application.OpenForms.Cast<Form>());
+            own.Dispose();
         }
     }
 }
