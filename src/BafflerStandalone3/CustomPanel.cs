@@ -13,14 +13,14 @@ namespace BafflerStandalone3
             SetStyle(ControlStyles.UserPaint, true);
         }
         /// <summary>
-        /// The border follows the clip rectangle, so a partial repaint draws a rectangle around
-        /// only the invalidated area instead of the panel's full edge.
+        /// The border follows the panel's edge, so a partial repaint redraws only the part of it
+        /// that lies in the invalidated area.
         /// </summary>
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
             e.Graphics.DrawRectangle(new Pen(new SolidBrush(colorBorder), 2f),
-                e.ClipRectangle);
+                ClientRectangle);
         }
         public Color BorderColor
         {

@@ -9,17 +9,21 @@ namespace BafflerStandalone3.Tests
     public class PanelTests
     {
         [Fact]
-        public void CustomPanel_DrawsItsBorderInBorderColor()
+        public void CustomPanel_DrawsItsBorderInBorderColorAtItsEdgeOnAPartialRepaint()
         {
             using (CustomPanel panel = new CustomPanel())
             using (Bitmap bitmap = new Bitmap(50, 40))
+            using (Graphics g = Graphics.FromImage(bitmap))
             {
                 panel.Size = bitmap.Size;
                 panel.BorderColor = Color.Red;
-                panel.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                object[] args = { new PaintEventArgs(g, new Rectangle(10, 10, 20, 10)) };
+                typeof(CustomPanel).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(panel, args);
 
                 Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(0, 20).ToArgb());
                 Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(25, 39).ToArgb());
+                Assert.NotEqual(Color.Red.ToArgb(), bitmap.GetPixel(10, 15).ToArgb());
                 Assert.NotEqual(Color.Red.ToArgb(), bitmap.GetPixel(25, 20).ToArgb());
             }
         }
