@@ -1052,10 +1052,11 @@ namespace BafflerStandalone3
             // Remove this tab.
             tab.Remove();
 
-            // Hide the parent window if it was temporarily
-            // created when a drag began.
+            // Move the parent window out of sight if it was temporarily
+            // created when a drag began. It stays shown: a hidden window loses the pointer grab,
+            // and with it the moves and the release that drive this drag.
             if (_tempForm && TabPages.Count == 0)
-                (Parent as Form).Hide();
+                (Parent as Form).Location = new Point(-32000, -32000);
 
             // Create the dragged form
             _draggedForm = new Form();
@@ -1097,7 +1098,7 @@ namespace BafflerStandalone3
             // Create a new form now.
             Form dragForm = new Form();
             dragForm.StartPosition = FormStartPosition.Manual;
-            dragForm.Location = Cursor.Position;
+            dragForm.Location = this.PointToScreen(e.Location);
 
 
             // The form size is its non-client border plus the page size plus the tab bar height,
@@ -1155,11 +1156,6 @@ namespace BafflerStandalone3
             // You can't drag what you don't have silly! :)
             if (!_dragGrpControl)
                 return;
-
-            // A torn-off window that hid when its last tab left has lost the pointer grab, and
-            // Mono then reports moves over other windows in their coordinates: read the cursor.
-            Point cursor = PointToClient(Cursor.Position);
-            e = new MouseEventArgs(e.Button, e.Clicks, cursor.X, cursor.Y, e.Delta);
 
             // The button may have been released outside any control that receives the mouse up.
             // Polling the live button state here ends the drag on the next move instead of leaving

@@ -40,9 +40,23 @@ namespace BafflerStandalone3.Tests
             }
         }
 
+        // The pointer moves through XTest as a user's would: Cursor.Position, set in this process,
+        // makes Mono queue a motion event of its own that real input does not make.
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        [DllImport("libXtst.so.6")]
+        private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
+
         private static void MoveTo(Control control, int x, int y)
         {
-            Cursor.Position = control.PointToScreen(new Point(x, y));
+            Point screen = control.PointToScreen(new Point(x, y));
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            XTestFakeMotionEvent(display, -1, screen.X, screen.Y, UIntPtr.Zero);
+            XCloseDisplay(display);
             Pump(10);
         }
 
@@ -146,15 +160,20 @@ namespace BafflerStandalone3.Tests
         }
 
         [Fact]
-        public void ATornOffWindowsOnlyTabDraggedIntoTheMainBarLeavesTheWindowToClose()
+        public void ATornOffWindowsOnlyTabDraggedIntoTheMainBarLandsThereAndTheWindowCloses()
         {
             SharpTabControl main = Host(2, 0);
             SharpTabPage page = main.TabPages[1];
             SharpTabFormArgs created = TearOff(main, 1);
+            List<bool> sessions = new List<bool>();
+            main.TabDraggingChanged += (s, e) => sessions.Add(e.IsDragging);
 
             Press(created.TabControl, TabX(0), 10);
-            MoveTo(created.TabControl, TabX(0), 120);
-            Assert.False(created.Form.Visible);
+            MoveTo(created.TabControl, TabX(0), -80);
+            MoveTo(main, 250, 150);
+            Assert.Equal(main.PointToScreen(new Point(240, 140)), Preview(page).Location);
+            Assert.False(Screen.PrimaryScreen.Bounds.IntersectsWith(created.Form.Bounds));
+
             MoveTo(main, 300, 10);
             Pump(100, () => Control.MouseButtons == MouseButtons.Left);
 
@@ -162,6 +181,10 @@ namespace BafflerStandalone3.Tests
             Assert.Same(page, main.SelectedTab);
             MoveTo(main, TabX(0), 10);
             Assert.Equal(0, page.Index);
+            Assert.Equal(new[] { true }, sessions);
+
+            Release();
+            Assert.Equal(new[] { true, false }, sessions);
         }
 
         [Fact]
