@@ -1159,10 +1159,10 @@ namespace BafflerStandalone3
 
             // The button may have been released outside any control that receives the mouse up.
             // Polling the live button state here ends the drag on the next move instead of leaving
-            // it stuck.
+            // it stuck; the move carries no button, so it is passed on as a left release.
             if ((Control.MouseButtons & MouseButtons.Left) != MouseButtons.Left)
             {
-                OnMouseUp(e);
+                OnMouseUp(new MouseEventArgs(MouseButtons.Left, e.Clicks, e.X, e.Y, e.Delta));
                 return;
             }
 

@@ -207,6 +207,23 @@ namespace BafflerStandalone3.Tests
         }
 
         [Fact]
+        public void ADragWhoseReleaseNeverArrivedEndsAtTheNextMove()
+        {
+            SharpTabControl control = Host(2, 0);
+            SharpTabPage page = control.TabPages[1];
+            SharpTabFormArgs created = null;
+            control.NewTabFormCreated += (s, e) => created = e;
+
+            control.TriggerMouseDown(Mouse(MouseButtons.Left, TabX(1)));
+            control.TriggerMouseMove(Mouse(MouseButtons.Left, TabX(1), 150));
+            // The button is up, but the control saw no release: the next move has no button.
+            control.TriggerMouseMove(Mouse(MouseButtons.None, TabX(1), 160));
+
+            Assert.Null(Preview(page));
+            Assert.Same(page, Assert.Single(created.TabControl.TabPages));
+        }
+
+        [Fact]
         public void ACancelledPreTabPageDraggedKeepsTheTab()
         {
             SharpTabControl control = NewControl(2);
