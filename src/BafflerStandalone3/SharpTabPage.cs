@@ -387,8 +387,8 @@ namespace BafflerStandalone3
         }
 
         /// <summary>
-        /// Only the adorner is removed here, and only when disposing and BehaviorService is still
-        /// available.
+        /// The adorner is removed only when disposing and BehaviorService is still available; the
+        /// base designer then releases its own hooks.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -399,6 +399,7 @@ namespace BafflerStandalone3
                     BehaviorService.Adorners.Remove(_adorner);
                 }
             }
+            base.Dispose(disposing);
         }
     }
 
@@ -501,9 +502,10 @@ namespace BafflerStandalone3
 
         public override bool OnMouseUp(Glyph g, MouseButtons button)
         {
-            // Unlike move and down, this passes the raw screen position from Cursor.Position with
-            // no translation into control coordinates.
-            MouseEventArgs e = new MouseEventArgs(button, 1, Cursor.Position.X, Cursor.Position.Y, 0);
+            // No position comes with the release, so the cursor's is turned into control
+            // coordinates, as move and down pass them.
+            Point mouseLoc = _control.PointToClient(Cursor.Position);
+            MouseEventArgs e = new MouseEventArgs(button, 1, mouseLoc.X, mouseLoc.Y, 0);
             _control.TriggerMouseUp(e);
             return true;
         }
