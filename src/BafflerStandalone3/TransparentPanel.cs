@@ -35,37 +35,47 @@ namespace BafflerStandalone3
         {
             // The caption is also drawn from background, resize, region, invalidate and print
             // events, so it is redrawn over content that sibling repaints may have covered.
-            this.CreateGraphics().DrawString("Hello world", new Font("Verdana", 8.25f), new SolidBrush(Color.White), 5.0f, 5.0f);
+            using (Graphics g = this.CreateGraphics())
+            using (Font font = new Font("Verdana", 8.25f))
+                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
         }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            e.Graphics.DrawString("Hello world", new Font("Verdana", 8.25f), new SolidBrush(Color.White), 5.0f, 5.0f);
+            using (Font font = new Font("Verdana", 8.25f))
+                e.Graphics.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
         }
 
         protected override void OnResize(EventArgs eventargs)
         {
             base.OnResize(eventargs);
-            this.CreateGraphics().DrawString("Hello world", new Font("Verdana", 8.25f), new SolidBrush(Color.White), 5.0f, 5.0f);
+            using (Graphics g = this.CreateGraphics())
+            using (Font font = new Font("Verdana", 8.25f))
+                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
         }
 
         protected override void OnRegionChanged(EventArgs e)
         {
             base.OnRegionChanged(e);
-            this.CreateGraphics().DrawString("Hello world", new Font("Verdana", 8.25f), new SolidBrush(Color.White), 5.0f, 5.0f);
+            using (Graphics g = this.CreateGraphics())
+            using (Font font = new Font("Verdana", 8.25f))
+                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
         }
 
         protected override void OnInvalidated(InvalidateEventArgs e)
         {
             base.OnInvalidated(e);
-            this.CreateGraphics().DrawString("Hello world", new Font("Verdana", 8.25f), new SolidBrush(Color.White), 5.0f, 5.0f);
+            using (Graphics g = this.CreateGraphics())
+            using (Font font = new Font("Verdana", 8.25f))
+                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
         }
 
         protected override void OnPrint(PaintEventArgs e)
         {
             base.OnPrint(e);
-            this.CreateGraphics().DrawString("Hello world", new Font("Verdana", 8.25f), new SolidBrush(Color.White), 5.0f, 5.0f);
+            using (Font font = new Font("Verdana", 8.25f))
+                e.Graphics.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
         }
 
         /// <summary>

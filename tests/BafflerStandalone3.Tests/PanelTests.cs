@@ -28,20 +28,31 @@ namespace BafflerStandalone3.Tests
             }
         }
 
+        private static bool HasWhite(Bitmap bitmap)
+        {
+            bool white = false;
+            for (int x = 5; x < 80; x++)
+                for (int y = 5; y < 20; y++)
+                    white |= bitmap.GetPixel(x, y).ToArgb() == Color.White.ToArgb();
+            return white;
+        }
+
         [Fact]
-        public void TransparentPanel_DrawsItsCaption()
+        public void TransparentPanel_DrawsItsCaptionOnScreenAndWhenPrinted()
         {
             using (TransparentPanel panel = new TransparentPanel())
             using (Bitmap bitmap = new Bitmap(100, 30))
+            using (Bitmap printed = new Bitmap(100, 30))
+            using (Graphics g = Graphics.FromImage(printed))
             {
                 panel.Size = bitmap.Size;
                 panel.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                object[] args = { new PaintEventArgs(g, new Rectangle(Point.Empty, printed.Size)) };
+                typeof(Control).GetMethod("OnPrint", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(panel, args);
 
-                bool white = false;
-                for (int x = 5; x < 80; x++)
-                    for (int y = 5; y < 20; y++)
-                        white |= bitmap.GetPixel(x, y).ToArgb() == Color.White.ToArgb();
-                Assert.True(white);
+                Assert.True(HasWhite(bitmap));
+                Assert.True(HasWhite(printed));
             }
         }
 
