@@ -19,8 +19,8 @@ namespace BafflerStandalone3
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(colorBorder), 2f),
-                ClientRectangle);
+            using (Pen p = new Pen(colorBorder, 2f))
+                e.Graphics.DrawRectangle(p, ClientRectangle);
         }
         public Color BorderColor
         {

@@ -575,6 +575,7 @@ namespace BafflerStandalone3
             g.DrawImage(_menuImage,
               bounds.X + bounds.Width / 2 - _menuImage.Width / 2,
               bounds.Y + bounds.Height / 2 - _menuImage.Height / 2 + 2);
+            path.Dispose();
         }
 
         /// <summary>
@@ -614,6 +615,7 @@ namespace BafflerStandalone3
 
             using (Pen p = new Pen(Color.FromArgb(30, 30, 30), 1.0f))
                 g.DrawPath(p, path);
+            path.Dispose();
 
           if (tab.Image != null)
       g.DrawImage(tab.Image,
@@ -642,7 +644,8 @@ namespace BafflerStandalone3
             if ((tab.State & SharpTabState.Hovered) != 0)
             {
                 // State == hover.
-                g.FillEllipse(new SolidBrush(Color.FromArgb(190, 0, 0)), c.X - 10, c.Y - 5, 10, 10);
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(190, 0, 0)))
+                    g.FillEllipse(b, c.X - 10, c.Y - 5, 10, 10);
                 g.DrawEllipse(Pens.DarkRed, c.X - 10, c.Y - 5, 10, 10);
                 g.DrawLine(Pens.White, c.X - 2 - 5, c.Y - 2, c.X + 2 - 5, c.Y + 2);
                 g.DrawLine(Pens.White, c.X - 5 + 2, c.Y - 2, c.X - 2 - 5, c.Y + 2);
@@ -1258,9 +1261,12 @@ namespace BafflerStandalone3
 
         private void DestroyDraggedForm()
         {
+            // The screenshot is let go once the picture box that shows it is gone with the form.
+            Image screenShot = ((PictureBox)_draggedForm.Controls[0]).Image;
             _draggedForm.Hide();
             _draggedForm.Dispose();
             _draggedForm = null;
+            screenShot.Dispose();
         }
 
         /// <summary>
