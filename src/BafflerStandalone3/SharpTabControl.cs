@@ -933,12 +933,12 @@ namespace BafflerStandalone3
         }
 
         /// <summary>
-        /// Returns the centre in client coordinates, without the menu tab offset.
+        /// Returns the centre in client coordinates, after the menu tab.
         /// </summary>
         private Point GetTabCenter(SharpTabPage tab)
         {
             int i = tab.Index;
-            int x = _tabOverlap / 2 + (_tabWidth - _tabOverlap) * i + _tabWidth / 2;
+            int x = _tabOverlap / 2 + (_tabWidth - _tabOverlap) * i + _tabWidth / 2 + _menuTabWidth;
 
             int y = 0;
 
@@ -1222,9 +1222,7 @@ namespace BafflerStandalone3
                         // The drag then continues inside the target with the button still down, so
                         // its own OnMouseMove drives any further reordering.
                         mouse_event((int)(MouseEventFlags.LEFTUP), p.X, p.Y, 0, 0);
-                        // GetTabCenter is in client coordinates of the target control and has no
-                        // menu tab offset, so the point lands left of the visual tab centre by
-                        // _menuTabWidth pixels.
+                        // GetTabCenter is in client coordinates of the target control.
                         Point c = _tabControls[i].PointToScreen(_tabControls[i].GetTabCenter(_tabControls[i]._tabs[possibleDrag]));
                         Cursor.Position = c;
                         mouse_event((int)(MouseEventFlags.LEFTDOWN), c.X, c.Y, 0, 0);

@@ -160,6 +160,24 @@ namespace BafflerStandalone3.Tests
         }
 
         [Fact]
+        public void GroupDrag_WithNarrowTabsTheTabDraggedInStaysGrabbed()
+        {
+            SharpTabControl main = Host(3, 0);
+            SharpTabControl torn = TearOff(main, 2).TabControl;
+            main.TabWidth = torn.TabWidth = 80;
+            SharpTabPage page = main.TabPages[0];
+
+            // A tab 80 wide spans x 46 + 64 * i to 126 + 64 * i; the page lands after torn's tab.
+            Press(main, 86, 10);
+            MoveTo(main, 86, 120);
+            MoveTo(torn, 180, 10);
+            Pump(100, () => Control.MouseButtons == MouseButtons.Left);
+
+            Assert.Same(page, torn.SelectedTab);
+            Assert.Equal(1, page.Index);
+        }
+
+        [Fact]
         public void ATornOffWindowsOnlyTabDraggedIntoTheMainBarLandsThereAndTheWindowCloses()
         {
             SharpTabControl main = Host(2, 0);
