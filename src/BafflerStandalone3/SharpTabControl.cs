@@ -513,7 +513,7 @@ namespace BafflerStandalone3
             using (SolidBrush b = new SolidBrush(_draggingNow && _blinkState ?
                 Color.LightSteelBlue : _tabBackground))
             {
-                int top = (int)_orientation == (int)SharpTabOrientation.Top ? 0 : Height - _tabHeight;
+                int top = _orientation == SharpTabOrientation.Top ? 0 : Height - _tabHeight;
                 Rectangle barBounds = new Rectangle(0, top, Width, _tabHeight);
                 e.Graphics.FillRectangle(b, barBounds);
 
@@ -536,8 +536,8 @@ namespace BafflerStandalone3
             using (Pen p = new Pen(Color.FromArgb(50, 50, 50), 1.0f))
             {
                 e.Graphics.DrawLine(p,
-                    0, (int)_orientation == (int)SharpTabOrientation.Top ? _tabHeight - 1 : Height - _tabHeight - 1,
-                    Width, (int)_orientation == (int)SharpTabOrientation.Top ? _tabHeight - 1 : Height - _tabHeight - 1);
+                    0, _orientation == SharpTabOrientation.Top ? _tabHeight - 1 : Height - _tabHeight - 1,
+                    Width, _orientation == SharpTabOrientation.Top ? _tabHeight - 1 : Height - _tabHeight - 1);
             }
 
             // Draw the current active tab.
@@ -562,7 +562,7 @@ namespace BafflerStandalone3
         {
             GraphicsPath path = new GraphicsPath();
             Rectangle bounds = new Rectangle(0,
-                (int)_orientation == (int)SharpTabOrientation.Top ? 0 : Height - _tabHeight + 1,
+                _orientation == SharpTabOrientation.Top ? 0 : Height - _tabHeight + 1,
                 _menuTabWidth, _tabHeight - 2);
             AddTabPath(path, bounds);
             using (SolidBrush b = new SolidBrush(_menuTabColor))
@@ -605,7 +605,7 @@ namespace BafflerStandalone3
             // Tabs step right by TabWidth minus TabOverlap after the menu tab. With the defaults,
             // tab 2 starts at 84 * 2 + 46 = 214.
             Rectangle bounds = new Rectangle((_tabWidth - _tabOverlap) * tab.Index + _menuTabWidth,
-                (int)_orientation == (int)SharpTabOrientation.Top ? 0 : Height - _tabHeight - 1,
+                _orientation == SharpTabOrientation.Top ? 0 : Height - _tabHeight - 1,
                 _tabWidth, _tabHeight);
 
             AddTabPath(path, bounds);
@@ -708,7 +708,7 @@ namespace BafflerStandalone3
         {
             // Locate the tab.
             Rectangle tabBounds = new Rectangle((_tabWidth - _tabOverlap) * tab_index + _menuTabWidth,
-                (int)_orientation == (int)SharpTabOrientation.Top ? 0 : Height - _tabHeight - 1, 
+                _orientation == SharpTabOrientation.Top ? 0 : Height - _tabHeight - 1, 
                 _tabWidth, _tabHeight);
 
             // Locate the close box.
@@ -1221,11 +1221,11 @@ namespace BafflerStandalone3
                         // centre of the inserted tab in the target control, and press again there.
                         // The drag then continues inside the target with the button still down, so
                         // its own OnMouseMove drives any further reordering.
-                        mouse_event((int)(MouseEventFlags.LEFTUP), p.X, p.Y, 0, 0);
+                        mouse_event((int)MouseEventFlags.LEFTUP, p.X, p.Y, 0, 0);
                         // GetTabCenter is in client coordinates of the target control.
                         Point c = _tabControls[i].PointToScreen(_tabControls[i].GetTabCenter(_tabControls[i]._tabs[possibleDrag]));
                         Cursor.Position = c;
-                        mouse_event((int)(MouseEventFlags.LEFTDOWN), c.X, c.Y, 0, 0);
+                        mouse_event((int)MouseEventFlags.LEFTDOWN, c.X, c.Y, 0, 0);
 
                         CleanupParentForm();
                         return;

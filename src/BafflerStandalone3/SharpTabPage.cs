@@ -379,10 +379,9 @@ namespace BafflerStandalone3
             if (Gsv != null)
             {
                 Gsv.GetSelectedComponents();
-                SharpTabControl myControl = ((SharpTabControl)(Component));
 
                 Gsv.SetSelectedComponents(new object[] { Component });
-                myControl.Invalidate();
+                Control.Invalidate();
             }
         }
 
@@ -409,10 +408,10 @@ namespace BafflerStandalone3
         private BehaviorService _service;
 
         public MyGlyph(SharpTabControlDesigner designer, BehaviorService behaviorService, Control control)
-            : base(new MyBehavior((SharpTabControl)(control), behaviorService, designer))
+            : base(new MyBehavior((SharpTabControl)control, behaviorService, designer))
         {
             _service = behaviorService;
-            _control = (SharpTabControl)(control);
+            _control = (SharpTabControl)control;
         }
 
         public override Rectangle Bounds
