@@ -1301,7 +1301,7 @@ namespace BafflerStandalone3
                         IntPtr dc1 = g.GetHdc();
                         IntPtr dc2 = g2.GetHdc();
                         BitBlt(dc2, 0, 0, currentTabPage.ClientRectangle.Width,
-                            currentTabPage.ClientRectangle.Height, dc1, 0, 0, 13369376);
+                            currentTabPage.ClientRectangle.Height, dc1, 0, 0, (int)CopyPixelOperation.SourceCopy);
                         g.ReleaseHdc(dc1);
                         g2.ReleaseHdc(dc2);
                     }
