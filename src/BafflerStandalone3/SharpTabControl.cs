@@ -665,24 +665,24 @@ namespace BafflerStandalone3
         /// </summary>
         private void AddTabPath(GraphicsPath path, Rectangle tabBounds)
         {
-            // The height of a slanted side of the tab.
-            int x = ((int)Math.Floor(tabBounds.Height * ((decimal)2.0 / 3)));
+            // The width of a slanted side of the tab.
+            int slantWidth = (int)Math.Floor(tabBounds.Height * (2.0m / 3));
 
             if (_orientation == SharpTabOrientation.Top)
             {
                 // Create the path for the outline of the tab.
                 path.AddCurve(new Point[] { 
                     new Point(tabBounds.X, tabBounds.Bottom), 
-                    new Point(tabBounds.X + (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 6)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))), 
-                    new Point(tabBounds.X + x - (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 4)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))), 
-                    new Point(tabBounds.X + x, tabBounds.Y) });
+                    new Point(tabBounds.X + (int)Math.Floor(tabBounds.Height * (1.0m / 6)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * (1.0m / 8))), 
+                    new Point(tabBounds.X + slantWidth - (int)Math.Floor(tabBounds.Height * (1.0m / 4)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * (1.0m / 8))), 
+                    new Point(tabBounds.X + slantWidth, tabBounds.Y) });
 
-                path.AddLine(tabBounds.X + x, tabBounds.Y, tabBounds.Right - x, tabBounds.Y);
+                path.AddLine(tabBounds.X + slantWidth, tabBounds.Y, tabBounds.Right - slantWidth, tabBounds.Y);
 
                 path.AddCurve(new Point[] { 
-                    new Point(tabBounds.Right - x, tabBounds.Y),
-                    new Point(tabBounds.Right - x + (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 4)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))),
-                    new Point(tabBounds.Right - (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 6)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))), 
+                    new Point(tabBounds.Right - slantWidth, tabBounds.Y),
+                    new Point(tabBounds.Right - slantWidth + (int)Math.Floor(tabBounds.Height * (1.0m / 4)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * (1.0m / 8))),
+                    new Point(tabBounds.Right - (int)Math.Floor(tabBounds.Height * (1.0m / 6)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * (1.0m / 8))), 
                     new Point(tabBounds.Right, tabBounds.Bottom) });
             }
             else if (_orientation == SharpTabOrientation.Bottom)
@@ -690,16 +690,16 @@ namespace BafflerStandalone3
                 // Create the path for the outline of the tab.
                 path.AddCurve(new Point[] { 
                     new Point(tabBounds.Right, tabBounds.Y), 
-                    new Point(tabBounds.Right - (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 6)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))), 
-                    new Point(tabBounds.Right - x + (int)Math.Floor(tabBounds.Height * ((decimal) 1.0 / 4)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))), 
-                    new Point(tabBounds.Right - x, tabBounds.Bottom) });
+                    new Point(tabBounds.Right - (int)Math.Floor(tabBounds.Height * (1.0m / 6)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * (1.0m / 8))), 
+                    new Point(tabBounds.Right - slantWidth + (int)Math.Floor(tabBounds.Height * (1.0m / 4)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * (1.0m / 8))), 
+                    new Point(tabBounds.Right - slantWidth, tabBounds.Bottom) });
 
-                path.AddLine(tabBounds.Right - x, tabBounds.Bottom, tabBounds.X + x, tabBounds.Bottom);
+                path.AddLine(tabBounds.Right - slantWidth, tabBounds.Bottom, tabBounds.X + slantWidth, tabBounds.Bottom);
 
                 path.AddCurve(new Point[] { 
-                    new Point(tabBounds.X + x, tabBounds.Bottom),
-                    new Point(tabBounds.X + x - (int)Math.Floor(tabBounds.Height * ((decimal) 1.0 / 4)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))),
-                    new Point(tabBounds.X + (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 6)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * ((decimal)1.0 / 8))), 
+                    new Point(tabBounds.X + slantWidth, tabBounds.Bottom),
+                    new Point(tabBounds.X + slantWidth - (int)Math.Floor(tabBounds.Height * (1.0m / 4)), tabBounds.Bottom - (int)Math.Floor(tabBounds.Height * (1.0m / 8))),
+                    new Point(tabBounds.X + (int)Math.Floor(tabBounds.Height * (1.0m / 6)), tabBounds.Y + (int)Math.Floor(tabBounds.Height * (1.0m / 8))), 
                     new Point(tabBounds.X, tabBounds.Y) });
             }
         }
