@@ -622,9 +622,9 @@ namespace BafflerStandalone3
           bounds.X + (int)(_tabHeight / 1.8),
           bounds.Y + _tabHeight / 2 - 7);
 
-            SizeF strWidth = g.MeasureString(tab.TabText, Font);
-            PointF loc = new PointF(bounds.X + bounds.Width / 2 - strWidth.Width / 2,
-                                        bounds.Y + bounds.Height / 2 - strWidth.Height / 2 + 2);
+            SizeF textSize = g.MeasureString(tab.TabText, Font);
+            PointF loc = new PointF(bounds.X + bounds.Width / 2 - textSize.Width / 2,
+                                        bounds.Y + bounds.Height / 2 - textSize.Height / 2 + 2);
             g.DrawString(tab.TabText, Font, Brushes.White, loc);
 
             // Draw the close box.
@@ -704,10 +704,10 @@ namespace BafflerStandalone3
             }
         }
 
-        private bool IsInCloseBox(int tab_index, int x, int y)
+        private bool IsInCloseBox(int tabIndex, int x, int y)
         {
             // Locate the tab.
-            Rectangle tabBounds = new Rectangle((_tabWidth - _tabOverlap) * tab_index + _menuTabWidth,
+            Rectangle tabBounds = new Rectangle((_tabWidth - _tabOverlap) * tabIndex + _menuTabWidth,
                 _orientation == SharpTabOrientation.Top ? 0 : Height - _tabHeight - 1, 
                 _tabWidth, _tabHeight);
 

@@ -22,7 +22,7 @@ namespace BafflerStandalone3
         private SharpTabControl _owner;
         private SharpTabState _state;
         private Image _image;
-        private string _name = String.Empty;
+        private string _tabText = String.Empty;
         private bool _closeable = true;
         #endregion
 
@@ -35,7 +35,7 @@ namespace BafflerStandalone3
         public SharpTabPage(string name)
         {
             _state = SharpTabState.None;
-            _name = name;
+            _tabText = name;
         }        
         #endregion
 
@@ -56,10 +56,10 @@ namespace BafflerStandalone3
         [DefaultValue("")]
         public string TabText
         {
-            get { return _name; }
+            get { return _tabText; }
             set
             {
-                _name = value;
+                _tabText = value;
                 InvalidateTabControl();
             }
         }
@@ -375,12 +375,12 @@ namespace BafflerStandalone3
 
         public void SetAsSelected()
         {
-            ISelectionService Gsv = (ISelectionService) GetService(typeof(ISelectionService));
-            if (Gsv != null)
+            ISelectionService selectionService = (ISelectionService) GetService(typeof(ISelectionService));
+            if (selectionService != null)
             {
-                Gsv.GetSelectedComponents();
+                selectionService.GetSelectedComponents();
 
-                Gsv.SetSelectedComponents(new object[] { Component });
+                selectionService.SetSelectedComponents(new object[] { Component });
                 Control.Invalidate();
             }
         }
