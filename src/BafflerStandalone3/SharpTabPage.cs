@@ -367,7 +367,7 @@ namespace BafflerStandalone3
         {
             base.Initialize(component);
             _adorner = new Adorner();
-            _adorner.Glyphs.Add(new MyGlyph(this, BehaviorService, Control));
+            _adorner.Glyphs.Add(new TabBarGlyph(this, BehaviorService, Control));
 
             // Add the adorner to the adorners collection
             BehaviorService.Adorners.Add(_adorner);
@@ -402,13 +402,13 @@ namespace BafflerStandalone3
         }
     }
 
-    internal sealed class MyGlyph : Glyph
+    internal sealed class TabBarGlyph : Glyph
     {
         private SharpTabControl _control;
         private BehaviorService _service;
 
-        public MyGlyph(SharpTabControlDesigner designer, BehaviorService behaviorService, Control control)
-            : base(new MyBehavior((SharpTabControl)control, behaviorService, designer))
+        public TabBarGlyph(SharpTabControlDesigner designer, BehaviorService behaviorService, Control control)
+            : base(new TabBarBehavior((SharpTabControl)control, behaviorService, designer))
         {
             _service = behaviorService;
             _control = (SharpTabControl)control;
@@ -454,13 +454,13 @@ namespace BafflerStandalone3
         }
     }
 
-    internal sealed class MyBehavior : Behavior
+    internal sealed class TabBarBehavior : Behavior
     {
         private SharpTabControl _control;
         private BehaviorService _service;
         private SharpTabControlDesigner _designer;
 
-        public MyBehavior(SharpTabControl control, BehaviorService service, SharpTabControlDesigner designer)
+        public TabBarBehavior(SharpTabControl control, BehaviorService service, SharpTabControlDesigner designer)
         {
             _service = service;
             _control = control;
