@@ -1197,7 +1197,7 @@ namespace BafflerStandalone3
             {
                 if (_tabControls[i] != this)
                 {
-                    int possibleDrag = _tabControls[i].IsOverlapping(PointToScreen(e.Location));
+                    int possibleDrag = _tabControls[i].GetOverlappingDragTabIndex(PointToScreen(e.Location));
                     if (possibleDrag != -1)
                     {
                         _tabControls[i].DragInsert(possibleDrag, (SharpTabPage)_draggedForm.Tag);
@@ -1271,7 +1271,7 @@ namespace BafflerStandalone3
         /// Returns the insert index for a screen point near this bar, or -1. This gives a wider
         /// horizontal tolerance (10 pixels) than the snap back check in DragTab.
         /// </summary>
-        private int IsOverlapping(Point screen)
+        private int GetOverlappingDragTabIndex(Point screen)
         {
             Point p = PointToClient(screen);
             Size distance = GetDistanceFromBar(p.X, p.Y);
