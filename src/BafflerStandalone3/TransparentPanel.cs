@@ -36,46 +36,46 @@ namespace BafflerStandalone3
             // The caption is also drawn from background, resize, region, invalidate and print
             // events, so it is redrawn over content that sibling repaints may have covered.
             using (Graphics g = this.CreateGraphics())
-            using (Font font = new Font("Verdana", 8.25f))
-                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
+                DrawCaption(g);
         }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using (Font font = new Font("Verdana", 8.25f))
-                e.Graphics.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
+            DrawCaption(e.Graphics);
         }
 
         protected override void OnResize(EventArgs eventargs)
         {
             base.OnResize(eventargs);
             using (Graphics g = this.CreateGraphics())
-            using (Font font = new Font("Verdana", 8.25f))
-                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
+                DrawCaption(g);
         }
 
         protected override void OnRegionChanged(EventArgs e)
         {
             base.OnRegionChanged(e);
             using (Graphics g = this.CreateGraphics())
-            using (Font font = new Font("Verdana", 8.25f))
-                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
+                DrawCaption(g);
         }
 
         protected override void OnInvalidated(InvalidateEventArgs e)
         {
             base.OnInvalidated(e);
             using (Graphics g = this.CreateGraphics())
-            using (Font font = new Font("Verdana", 8.25f))
-                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
+                DrawCaption(g);
         }
 
         protected override void OnPrint(PaintEventArgs e)
         {
             base.OnPrint(e);
+            DrawCaption(e.Graphics);
+        }
+
+        private static void DrawCaption(Graphics g)
+        {
             using (Font font = new Font("Verdana", 8.25f))
-                e.Graphics.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
+                g.DrawString("Hello world", font, Brushes.White, 5.0f, 5.0f);
         }
 
         /// <summary>
